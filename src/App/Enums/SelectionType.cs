@@ -1,0 +1,12 @@
+namespace wellevia.Enums
+{
+    public enum SelectionType
+    {
+        Cancel,
+        ImportXml,
+        ImportHtml,
+        ImportCfg,
+        ExportXml,
+        ExportHtml,
+    }
+}

@@ -1,0 +1,10 @@
+namespace wellevia.Enums
+{
+    public enum TabType
+    {
+        Shortcuts,
+        Settings,
+        Updates,
+        About,
+    }
+}

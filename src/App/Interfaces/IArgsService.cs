@@ -1,0 +1,9 @@
+namespace wellevia.Interfaces
+{
+    interface IArgsService
+    {
+        string GetArgValue(string argName);
+        string GetArgValues();
+        string InstanceName { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace wellevia.Interfaces
+{
+    interface IViewModel
+    {
+        void Unsubscribe();
+    }
+}

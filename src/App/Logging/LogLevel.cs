@@ -1,0 +1,9 @@
+namespace wellevia.Logging
+{
+    public enum LogLevel
+    {
+        None = 0,
+        Errors = 1,
+        All = 2,
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace wellevia.Views
+{
+    public partial class ImageSelectorView : UserControl
+    {
+        public ImageSelectorView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,372 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using wellevia.Data;
+using wellevia.Enums;
+using wellevia.Events;
+using wellevia.Interfaces;
+using wellevia.ViewModels;
+
+namespace wellevia.Views
+{
+    public partial class ShortcutsView
+    {
+        private bool                      _contextMenuIsOpen = false;
+        private ShortcutsViewModel        _vm;
+        private Guid                      _subscriber;
+        private TreeViewItem              _selectedTreeViewItem;
+
+        public ShortcutsView()
+        {
+            InitializeComponent();
+            DataContextChanged += OnDataContextChanged;
+            Unloaded += OnUnloaded;
+            SizingGrid.SizeChanged += SizingGrid_SizeChanged;
+        }
+
+        ~ShortcutsView()
+        {
+
+        }
+
+        private void OnDataContextChanged(
+            object                      sender,                                        
+            DependencyPropertyChangedEventArgs  e
+        )
+        {
+            if (e.NewValue is ShortcutsViewModel vm)
+            {
+                _vm                    = vm;
+                _subscriber            =  _vm.EventAggregator.Subscribe<
+                    ReloadEvent
+                >(OnReloadEvent);
+
+                if (_vm.DataService.Data.Settings.Position != null)
+                {
+                    this.MainGrid.ColumnDefinitions[0].Width = new GridLength((int) _vm.DataService.Data.Settings.Position.TreeLeft, GridUnitType.Star);
+                    this.MainGrid.ColumnDefinitions[2].Width = new GridLength((int) _vm.DataService.Data.Settings.Position.TreeRight, GridUnitType.Star);
+                    ScrollViewer?.Focus();
+                }
+
+                string nm = _vm.DataService.Data.Settings.ToolbarButtons;
+                for (int i = 0; i < nm.Length; i++)
+                {
+                    MenuItem mid = ToolbarBorder.ContextMenu.Items[i] as MenuItem;
+                    mid.IsChecked = nm[i] == '1';
+                    ToolbarWrapPanel.Children[i].Visibility = nm[i] == '1' ? Visibility.Visible : Visibility.Collapsed;
+                }
+            }
+        }
+        private void OnUnloaded(object sender, RoutedEventArgs e)
+        {
+            // save size of the two outer tree columns
+            if (_vm.DataService.Data.Settings.Position == null)
+            {
+                _vm.DataService.Data.Settings.Position = new Position();
+            }
+            _vm.DataService.Data.Settings.Position.TreeLeft  = (int) this.MainGrid.ColumnDefinitions[0].ActualWidth;
+            _vm.DataService.Data.Settings.Position.TreeRight = (int) this.MainGrid.ColumnDefinitions[2].ActualWidth;
+
+            // save visibility of toolbar buttons
+            List<Button> buttons = ToolbarWrapPanel.Children.OfType<Button>().ToList();
+            StringBuilder sb     = new StringBuilder();
+            for (int i = 0; i < buttons.Count(); i++)
+            {
+                sb.Append(buttons[i].Visibility == Visibility.Visible ? '1' : '0');
+            }
+            _vm.DataService.Data.Settings.ToolbarButtons = sb.ToString();
+                
+            _vm.EventAggregator.Publish<SaveDataEvent>(new SaveDataEvent());
+            _vm.EventAggregator.Unsubscribe(_subscriber);
+        }
+
+        private void SizingGrid_SizeChanged(object      sender, 
+                                            SizeChangedEventArgs  e)
+        {
+            if (e.NewSize.Width < MainGrid.ActualWidth)
+            {
+                MainGrid.ColumnDefinitions[0].Width = new GridLength(144, GridUnitType.Star);
+                MainGrid.ColumnDefinitions[2].Width = new GridLength(144, GridUnitType.Star);
+            }
+        }
+        private void TreeView_Drop(
+            object           sender, 
+            DragEventArgs  e
+        )
+        {
+            _vm.EventAggregator.Publish<DropEvent>(new DropEvent(e.Data, null, -1));
+        }
+
+        private void TreeView_MouseDown(
+            object           sender, 
+            MouseButtonEventArgs  e
+        )
+        {
+            if (_vm.SelectedShortcut != null)
+            {
+                _vm.SelectedShortcut.IsSelected = false;
+                _vm.SelectedShortcut            = null;
+            }
+
+            ScrollViewer?.Focus();
+        }
+
+        private void TreeView_MouseMove(
+            object           sender, 
+            MouseEventArgs  e
+        )
+        {
+            if (e.LeftButton == MouseButtonState.Pressed)
+            {
+                if (e.OriginalSource is TextBlock ||
+                    e.OriginalSource is Image)
+                {
+                    if (_contextMenuIsOpen)
+                    {
+                        return;                    
+                    }
+                    Shortcut entry = TreeView.SelectedValue as Shortcut;
+
+                    if (entry != null)
+                    {
+                        DataObject dragData = GetDataObject(entry);
+                        DragDrop.DoDragDrop(TreeView, dragData, DragDropEffects.All);
+                    }
+                }
+            }
+        }
+
+        private DataObject GetDataObject(Shortcut shortcut)
+        {
+            DataObject data = new DataObject();
+            data.SetData(shortcut);
+            string url = string.IsNullOrWhiteSpace(shortcut.Path) ? null : System.Environment.ExpandEnvironmentVariables(shortcut.Path).Trim('"');
+            if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri))
+            {
+                if (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
+                {
+                    string
+                        inv = string.Join("", shortcut.Name.Split(Path.GetInvalidFileNameChars()));
+                    string
+                        path2save = Path.Combine(Path.GetTempPath(), $"{inv}.url");
+                    using (StreamWriter w = new StreamWriter(path2save, false, new UTF8Encoding(false)))
+                    {
+                        w.WriteLine("[InternetShortcut]");
+                        w.WriteLine("URL=" + url);
+                    }
+                    data.SetData(DataFormats.FileDrop, new[] { path2save });
+                    MemoryStream
+                        urlms = new MemoryStream(Encoding.Unicode.GetBytes(shortcut.Path + "\n" + shortcut.Name + '\0'));
+                    data.SetData("text/x-moz-url", urlms);
+                }
+            }
+
+         return data;
+        }
+        private void TreeView_PreviewKeyUp(
+            object           sender,
+            KeyEventArgs  e
+        )
+        {
+            if (_vm.SelectedShortcut == null)
+            {
+                e.Handled = true;
+                return;
+            }
+
+            TreeViewItem o = e.OriginalSource as TreeViewItem;
+
+            if (e.Key == Key.Return)
+            {
+                _vm.EventAggregator.Publish<ExecuteShortcutEvent>(new ExecuteShortcutEvent(_vm.SelectedShortcut));
+                o?.BringIntoView();
+                e.Handled = true;
+            }
+
+            if (e.KeyboardDevice.Modifiers == ModifierKeys.Shift)
+            {
+                switch (e.Key)
+                {
+                    case Key.Up:
+                        _vm.EventAggregator.Publish<ShortcutMoveToEvent>(new ShortcutMoveToEvent(_vm.SelectedShortcut, Direction.Up));
+                        o?.BringIntoView();
+                        e.Handled = true;
+                        break;
+                    case Key.Down:
+                        _vm.EventAggregator.Publish<ShortcutMoveToEvent>(new ShortcutMoveToEvent(_vm.SelectedShortcut, Direction.Down));
+                        o?.BringIntoView();
+                        e.Handled = true;
+                        break;
+                    case Key.Left:
+                        _vm.EventAggregator.Publish<ShortcutMoveToEvent>(new ShortcutMoveToEvent(_vm.SelectedShortcut, Direction.Left));
+                        o?.BringIntoView();
+                        e.Handled = true;
+                        break;
+                    case Key.Right:
+                        _vm.EventAggregator.Publish<ShortcutMoveToEvent>(new ShortcutMoveToEvent(_vm.SelectedShortcut, Direction.Right));
+                        o?.BringIntoView();
+                        e.Handled = true;
+                        break;
+                    default:
+                        break;
+                }
+            }
+        }
+
+        private void TreeView_SelectedItemChanged(
+            object                               sender,
+            RoutedPropertyChangedEventArgs<object>  e
+        )
+        {
+            if (e.NewValue == null)
+             {
+                 return;
+             }
+
+             _vm.SelectedShortcut = e.NewValue as Shortcut;
+
+             TreeView.Focus();
+        }
+
+        private void TreeViewItem_ContextMenuOpened(
+            object                               sender,
+            RoutedEventArgs  e
+        )
+        {
+            _contextMenuIsOpen = true;
+        }
+
+        private void TreeViewItem_ContextMenuClosed(
+            object                               sender,
+            RoutedEventArgs  e
+        )
+        {
+            _contextMenuIsOpen = false;
+        }
+
+        private void TreeViewItem_Drop(
+            object           sender,
+            DragEventArgs  e
+        )
+        {
+            bool upperHalf = e.GetPosition(sender as TreeViewItem).Y < 10;
+            TreeViewItem tvItem = sender as TreeViewItem;
+
+            if (tvItem != null)
+            {
+                Shortcut s = tvItem.DataContext as Shortcut;
+
+                if (s != null)
+                {
+                    if (upperHalf)
+                    {
+                        if (s.Parent == null)
+                        {
+                            _vm.EventAggregator.Publish<DropEvent>(new DropEvent(e.Data, null, TreeView.Items.IndexOf(s)));
+                        }
+                        else
+                        {
+                            _vm.EventAggregator.Publish<DropEvent>(new DropEvent(e.Data, s.Parent, s.Parent.Shortcuts.IndexOf(s)));
+                        }
+                    }
+                    else
+                    {
+                        _vm.EventAggregator.Publish<DropEvent>(new DropEvent(e.Data, s, -1));
+                    }
+                }
+            }
+            
+            e.Handled = true;
+        }
+
+        private void TreeViewItem_MouseRightButtonDown(
+            object           sender,
+            MouseButtonEventArgs  e
+        )
+        {
+            TreeViewItem tvItem = sender as TreeViewItem;
+
+            if (tvItem != null)
+            {
+                Shortcut s = tvItem.DataContext as Shortcut;
+
+                if (s != null)
+                {
+                    s.IsSelected         = true;
+                    _vm.SelectedShortcut = s;
+                }
+            }
+
+            e.Handled = true;
+        }
+
+        private void TreeViewItem_OnItemSelected(
+            object               sender, 
+            RoutedEventArgs  e
+        )
+        {
+            _selectedTreeViewItem = e.OriginalSource as TreeViewItem;
+        }
+
+        private void MoveUp_Click(
+            object                           sender,
+            RoutedEventArgs  e
+        )
+        {
+            _vm.EventAggregator.Publish<ShortcutMoveToEvent>(new ShortcutMoveToEvent(_vm.SelectedShortcut, Direction.Up));
+            _selectedTreeViewItem?.BringIntoView();
+        }
+
+        private void MoveDown_Click(
+            object                           sender,
+            RoutedEventArgs  e
+        )
+        {
+            _vm.EventAggregator.Publish<ShortcutMoveToEvent>(new ShortcutMoveToEvent(_vm.SelectedShortcut, Direction.Down));
+            _selectedTreeViewItem?.BringIntoView();
+        }
+
+        private void UserControl_KeyDown(
+            object           sender,
+            KeyEventArgs  e
+        )
+        {
+            if (e.KeyboardDevice.Modifiers == ModifierKeys.Control && e.Key == Key.F)
+            {
+                FindView.SearchBox.Focus();
+            }
+
+            if (e.Key == Key.Escape && string.IsNullOrEmpty(_vm.FindViewModel.SearchText))
+            {
+                TreeView.Focus();
+            }
+        }
+
+
+        private void OnReloadEvent(ReloadEvent e)
+        {
+            Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                TreeView.ItemsSource = _vm.DataService.Data.Shortcuts));
+        }
+
+    private void ToolbarMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            MenuItem miOrigin = sender as MenuItem;
+            if (miOrigin != null)
+            {
+                ContextMenu menu = miOrigin.Parent as ContextMenu;
+                if (menu != null)
+                {
+                    var index = menu.Items.IndexOf(miOrigin);
+                    bool merker = miOrigin.IsChecked;
+                    ToolbarWrapPanel.Children[index].Visibility = merker ? Visibility.Visible : Visibility.Collapsed;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace wellevia.Views
+{
+    public partial class UpdatesView
+    {
+        public UpdatesView()
+        {
+            InitializeComponent();
+        }
+    }
+}
