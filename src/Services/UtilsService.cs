@@ -342,6 +342,7 @@ namespace wellevia.Services
             catch (Exception ex)
             {
                 _log.Warn("Could not execute: " + shortcut.Name + " (" + shortcut.Path + ")", ex);
+                _eventAggregator.Publish(new ShowDesktopError(ex.Message));
             }
         }
 

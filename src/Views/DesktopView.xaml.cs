@@ -193,7 +193,7 @@ public partial class DesktopView : Window
     // Unload dynamic content to save memory
     UnloadDynamicContent(_dataService.Data!.Shortcuts);
 
-    Process.GetCurrentProcess().MinWorkingSet = new nint(8192);
+    Process.GetCurrentProcess().MinWorkingSet = new IntPtr(8192);
   }
 
   /// <summary>

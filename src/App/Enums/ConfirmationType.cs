@@ -2,6 +2,6 @@ namespace wellevia.Enums
 {
     public enum ConfirmationType
     {
-        DeleteShortcut,
+        RemoveShortcut,
     }
 }

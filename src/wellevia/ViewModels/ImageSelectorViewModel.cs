@@ -123,7 +123,7 @@ namespace wellevia.ViewModels
         private void ExecuteOkCommand()
         {
             _shortcut.Icon = SelectedItem.Name;
-            _eventAggregator.Publish(new LoadImageEvent(_shortcut, isReload: false));
+            _eventAggregator.Publish(new LoadImageEvent(_shortcut, loadSubLevels: false));
             _eventAggregator.Publish(new ModalCloseEvent(this, false));
         }
 

@@ -1,5 +1,4 @@
 using wellevia.Events;
-using wellevia.InputDevices;
 using wellevia.Interfaces;
 using System;
 using System.ComponentModel;

@@ -1,0 +1,8 @@
+using System;
+
+namespace wellevia.Interfaces
+{
+    interface IUsbService : IDisposable
+    {
+    }
+}
