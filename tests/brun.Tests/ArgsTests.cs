@@ -1,12 +1,14 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
 using wellevia.Common;
 using wellevia.Enums;
 using wellevia.Events;
 using wellevia.Logging;
 using wellevia.Services;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace wellevia.Tests
 {
@@ -18,8 +20,7 @@ namespace wellevia.Tests
             var eventAggregator = new EventAggregator();
             var messages = new List<object>();
             eventAggregator.Subscribe<object>(messages.Add);
-            var log = new Logger(Path.GetTempFileName());
-            new UtilsService(log, eventAggregator, new ArgsService(new string[0]), new System.Net.Http.HttpClient());
+            new UtilsService(new Logger(Path.GetTempFileName()), eventAggregator, new ArgsService(new string[0]), new HttpClient());
 
             eventAggregator.Publish(new ProcessArgsEvent(new[] { "-settings" }));
 
@@ -32,6 +33,21 @@ namespace wellevia.Tests
 
             Assert.Contains(messages, x => x is CloseDesktopViewEvent);
             Assert.DoesNotContain(messages, x => x is ShowConfigViewEvent);
+        }
+
+        [Fact]
+        public void ArgsServiceReadsInstanceFlagsAndValues()
+        {
+            Assert.Equal("Work", new ArgsService(new[] { "brun_Work.cfg" }).InstanceName);
+            Assert.Equal("Home", new ArgsService(new[] { "-i=Home" }).InstanceName);
+
+            var args = new ArgsService(new[] { "-Settings", "-settings", "-a=b=c", "-x=1" });
+
+            Assert.Equal("true", args.GetArgValue("-settings"));
+            Assert.Null(args.GetArgValue("-a"));
+            Assert.Equal("1", args.GetArgValue("-x"));
+            Assert.Null(args.InstanceName);
+            Assert.Equal("-settings -x", args.GetArgValues());
         }
     }
 }
