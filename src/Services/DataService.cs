@@ -64,8 +64,7 @@ namespace wellevia.Services
         {
             try
             {
-                var extension = Path.GetExtension(filePath).ToLowerInvariant();
-                var shortcuts = extension == ".html" || extension == ".htm"
+                var shortcuts = IsHtml(filePath)
                     ? ReadBookmarks(File.ReadAllText(filePath))
                     : ReadXml(filePath);
 
@@ -89,9 +88,8 @@ namespace wellevia.Services
             try
             {
                 var shortcuts = shortcut == null ? Data.Shortcuts.ToList() : new List<Shortcut> { shortcut };
-                var extension = Path.GetExtension(filePath).ToLowerInvariant();
 
-                if (extension == ".html" || extension == ".htm")
+                if (IsHtml(filePath))
                 {
                     var sb = new StringBuilder();
                     sb.AppendLine("<!DOCTYPE NETSCAPE-Bookmark-file-1>");
@@ -116,6 +114,12 @@ namespace wellevia.Services
                 _log.Error("Could not export: " + filePath, ex);
                 return false;
             }
+        }
+
+        private static bool IsHtml(string filePath)
+        {
+            var extension = Path.GetExtension(filePath).ToLowerInvariant();
+            return extension == ".html" || extension == ".htm";
         }
 
         #region Load and save
