@@ -28,7 +28,7 @@ namespace wellevia.Services
                             var instance = Path.GetFileNameWithoutExtension(parts[0]).Replace("brun_", "");
                             if (!string.IsNullOrWhiteSpace(instance))
                             {
-                                _args.Add("-i", instance);
+                                if (!_args.ContainsKey("-i")) _args.Add("-i", instance);
                                 continue;
                             }
                         }

@@ -25,6 +25,7 @@ namespace wellevia.Services
     {
         private readonly ILogger _log;
         private readonly IEventAggregator _eventAggregator;
+        private bool _keepConfigFile;
 
         private static readonly Regex _bookmarkTags = new Regex(
             @"<(?:(?<folder>H3)\b[^>]*>(?<name>.*?)</H3>|A\s[^>]*?HREF=""(?<href>[^""]*)""[^>]*>(?<name>.*?)</A>|(?<separator>HR)\b[^>]*>|(?<open>DL)\b[^>]*>|(?<close>/DL)>)",
@@ -73,8 +74,7 @@ namespace wellevia.Services
                     Insert(shortcut, parent, -1);
                 }
 
-                Save();
-                return true;
+                return Save();
             }
             catch (Exception ex)
             {
@@ -144,6 +144,7 @@ namespace wellevia.Services
             {
                 _log.Error("Could not read the configuration file: " + ConfigFilePath, ex);
                 Data = new AppData();
+                _keepConfigFile = true;
             }
 
             _eventAggregator.Publish(new ReloadEvent());
@@ -154,18 +155,27 @@ namespace wellevia.Services
             Save();
         }
 
-        private void Save()
+        private bool Save()
         {
             try
             {
+                // a configuration file that could not be read is kept as a backup before it is written over
+                if (_keepConfigFile)
+                {
+                    File.Copy(ConfigFilePath, ConfigFilePath + ".bak", true);
+                    _keepConfigFile = false;
+                }
+
                 using (var writer = new StreamWriter(ConfigFilePath))
                 {
                     new XmlSerializer(typeof(AppData)).Serialize(writer, Data);
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 _log.Error("Could not save the configuration file: " + ConfigFilePath, ex);
+                return false;
             }
         }
 

@@ -148,6 +148,7 @@ namespace wellevia.Services
             hotKey.Id = key + ((int) hotKey.KeyModifier * 0x10000);
             RegisterHotKey(IntPtr.Zero, hotKey.Id, (uint) hotKey.KeyModifier, (uint) key);
 
+            ComponentDispatcher.ThreadFilterMessage -= OnHotKeyPressed;
             ComponentDispatcher.ThreadFilterMessage += OnHotKeyPressed;
             _registeredHotKeys.Add(hotKey);
         }
@@ -178,6 +179,7 @@ namespace wellevia.Services
             }
 
             _registeredHotKeys.Clear();
+            ComponentDispatcher.ThreadFilterMessage -= OnHotKeyPressed;
         }
 
         private void OnHotKeyPressed(ref MSG msg, ref bool handled)

@@ -356,7 +356,7 @@ namespace wellevia.Services
 
                             if (volumeLetter != null)
                             {
-                                path = path.Replace(volumeName, volumeLetter);
+                                path = volumeLetter + path.Substring(volumeName.Length);
 
                                 if (File.Exists(path))
                                 {

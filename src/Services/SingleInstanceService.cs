@@ -110,7 +110,7 @@ namespace wellevia.Services
             {
                 using (var client = new NamedPipeClientStream(".", _pipeName, PipeDirection.Out, PipeOptions.None))
                 {
-                    client.Connect();
+                    client.Connect(5000);
 
                     if (client.IsConnected)
                     {

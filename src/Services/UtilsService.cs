@@ -308,7 +308,7 @@ namespace wellevia.Services
                         if (extension == ".msc")
                         {
                             startInfo.FileName = Path.Combine(Environment.SystemDirectory, "mmc.exe");
-                            startInfo.Arguments = Path.GetFileName(resolvedPath);
+                            startInfo.Arguments = ("\"" + resolvedPath + "\" " + startInfo.Arguments).Trim();
                         }
 
                         startInfo.Verb = "runas";
@@ -379,7 +379,7 @@ namespace wellevia.Services
 
                     if (driveName != null)
                     {
-                        fullPath = fullPath.Replace(volumeName, driveName);
+                        fullPath = driveName + fullPath.Substring(volumeName.Length);
 
                         if (File.Exists(fullPath) || Directory.Exists(fullPath))
                         {

@@ -314,6 +314,7 @@ public partial class DesktopView : Window
 
   private List<Shortcut>? LoadDynamicContent(Shortcut shortcut)
   {
+    lock (shortcut)
     if (shortcut.Dynamic && !shortcut.DynamicLoaded && Directory.Exists(shortcut.Path))
     {
       try

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using wellevia.Common;
 using wellevia.Events;
@@ -23,6 +24,13 @@ namespace wellevia.Tests
             eventAggregator.Unsubscribe(token);
             eventAggregator.Publish(new SaveDataEvent());
             Assert.Equal(new[] { "object" }, received);
+
+            received.Clear();
+            var once = Guid.Empty;
+            once = eventAggregator.Subscribe<SaveDataEvent>(e => { received.Add("once"); eventAggregator.Unsubscribe(once); });
+            eventAggregator.Subscribe<SaveDataEvent>(e => received.Add("after"));
+            eventAggregator.Publish(new SaveDataEvent());
+            Assert.Equal(new[] { "object", "once", "after" }, received);
         }
     }
 }

@@ -47,12 +47,17 @@ namespace wellevia.Tests
         {
             for (var i = 0; i < 100; i++)
             {
-                var content = File.ReadAllText(file);
-                if (content.Contains(text))
+                // reads only once the logger has stopped writing: under Mono an open reader makes its appends fail
+                var length = new FileInfo(file).Length;
+                Thread.Sleep(300);
+                if (length > 0 && length == new FileInfo(file).Length)
                 {
-                    return content;
+                    var content = File.ReadAllText(file);
+                    if (content.Contains(text))
+                    {
+                        return content;
+                    }
                 }
-                Thread.Sleep(100);
             }
             return File.ReadAllText(file);
         }

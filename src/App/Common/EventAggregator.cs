@@ -10,9 +10,12 @@ namespace wellevia.Common
         public void Publish<T>(T message)
         {
             var messageType = typeof(T);
-            for (var i = 0; i < _subscriptions.Count; i++)
+            Subscription[] subscriptions;
+            lock (_subscriptions)
+                subscriptions = _subscriptions.ToArray();
+            for (var i = 0; i < subscriptions.Length; i++)
             {
-                var subscription = _subscriptions[i];
+                var subscription = subscriptions[i];
                 if (subscription.Type.IsAssignableFrom(messageType))
                     subscription.Handle(message);
             }

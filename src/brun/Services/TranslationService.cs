@@ -66,7 +66,7 @@ namespace wellevia.Services
                             {
                                 continue;
                             }
-                            string[] aLine = line.Split('=');
+                            string[] aLine = line.Split(new[] { '=' }, 2);
                             if (aLine.Length == 2)
                             {
                                 string strKey = aLine[0].Trim();

@@ -6,6 +6,8 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 using wellevia.Logging;
 using wellevia.Data;
 using wellevia.Interfaces;
@@ -17,6 +19,43 @@ namespace wellevia.Services
     /// </summary>
     class UpdateService : IUpdateService
     {
+        #region P/Invoke
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hWnd, [MarshalAs(UnmanagedType.LPStruct)] Guid actionId, WinTrustData data);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private class WinTrustFileInfo
+        {
+            public int cbStruct = Marshal.SizeOf(typeof(WinTrustFileInfo));
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private class WinTrustData
+        {
+            public int cbStruct = Marshal.SizeOf(typeof(WinTrustData));
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice = 2;          // WTD_UI_NONE
+            public int fdwRevocationChecks;
+            public int dwUnionChoice = 1;       // WTD_CHOICE_FILE
+            public IntPtr pFile;
+            public int dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        // WINTRUST_ACTION_GENERIC_VERIFY_V2: the Authenticode policy
+        private static readonly Guid _authenticodeAction = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        #endregion
+
         private readonly ILogger _log;
         private readonly IUtilsService _utilsService;
 
@@ -165,6 +204,13 @@ namespace wellevia.Services
                             // add to them new file
                             string strNew = Path.Combine(_utilsService.CurrentFolder, "brunnew.bak");
                             File.WriteAllBytes(strNew, bytes);
+                            // replace the program only with a file signed by the publisher of the running one
+                            if (!IsSignedBySamePublisher(strNew, _utilsService.CurrentFile))
+                            {
+                                File.Delete(strNew);
+                                _log.Warn("The downloaded executable is not signed by the publisher of the running one: " + item.Source);
+                                break;
+                            }
                             // rename the currently running file
                             File.Move(_utilsService.CurrentFile, Path.Combine(_utilsService.CurrentFolder, "brun.bak"));
                             // rename the new file to the executable filename
@@ -217,6 +263,33 @@ namespace wellevia.Services
             }
         }
 
+        /// <summary>
+        /// Checks the Authenticode signature of the file and that its signer is the signer of the reference file
+        /// </summary>
+        /// <param name="file"></param>
+        /// <param name="reference"></param>
+        /// <returns></returns>
+        private bool IsSignedBySamePublisher(string file, string reference)
+        {
+            var fileInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+            Marshal.StructureToPtr(new WinTrustFileInfo { pcwszFilePath = file }, fileInfo, false);
+            try
+            {
+                return WinVerifyTrust(IntPtr.Zero, _authenticodeAction, new WinTrustData { pFile = fileInfo }) == 0
+                    && X509Certificate.CreateFromSignedFile(file).Subject == X509Certificate.CreateFromSignedFile(reference).Subject;
+            }
+            catch (Exception e)
+            {
+                _log.Warn("Could not verify the signature of " + file, e);
+                return false;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(fileInfo, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(fileInfo);
+            }
+        }
+
         private string _noVersion = "0.0.0.0";
         /// <summary>
         /// Gets the language file metadata assuming the version is contained in the first line
@@ -257,7 +330,7 @@ namespace wellevia.Services
                     {
                         string line = sr.ReadLine();
                         // updated user manuals should have the meta tag: https://wellevia.example/pdfversion__6.0.0.0__
-                        if (line.IndexOf("https://wellevia.example/pdfversion__") > 0)
+                        if (line.IndexOf("https://wellevia.example/pdfversion__") >= 0)
                         {
                             Match match = Regex.Match(line ?? _noVersion, @"__\d+(?:\.\d+)+__");
                             return match.Success ? match.Value.Replace("__", string.Empty) : _noVersion;

@@ -161,7 +161,7 @@ namespace wellevia.Views
                     }
                     data.SetData(DataFormats.FileDrop, new[] { path2save });
                     MemoryStream
-                        urlms = new MemoryStream(Encoding.Unicode.GetBytes(shortcut.Path + "\n" + shortcut.Name + '\0'));
+                        urlms = new MemoryStream(Encoding.Unicode.GetBytes(url + "\n" + shortcut.Name + '\0'));
                     data.SetData("text/x-moz-url", urlms);
                 }
             }

@@ -124,7 +124,7 @@ namespace wellevia.ViewModels
                         foreach (var file in Directory.EnumerateFiles(folder, "*.ini"))
                         {
                             var values = File.ReadLines(file)
-                                .Select(x => x.Split('='))
+                                .Select(x => x.Split(new[] { '=' }, 2))
                                 .Where(x => x.Length == 2)
                                 .GroupBy(x => x[0].Trim())
                                 .ToDictionary(x => x.Key, x => x.First()[1].Trim());
