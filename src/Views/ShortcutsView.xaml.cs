@@ -53,12 +53,12 @@ namespace wellevia.Views
                     ScrollViewer?.Focus();
                 }
 
-                string nm = _vm.DataService.Data.Settings.ToolbarButtons;
-                for (int i = 0; i < nm.Length; i++)
+                string toolbarButtons = _vm.DataService.Data.Settings.ToolbarButtons;
+                for (int i = 0; i < toolbarButtons.Length; i++)
                 {
-                    MenuItem mid = ToolbarBorder.ContextMenu.Items[i] as MenuItem;
-                    mid.IsChecked = nm[i] == '1';
-                    ToolbarWrapPanel.Children[i].Visibility = nm[i] == '1' ? Visibility.Visible : Visibility.Collapsed;
+                    MenuItem menuItem = ToolbarBorder.ContextMenu.Items[i] as MenuItem;
+                    menuItem.IsChecked = toolbarButtons[i] == '1';
+                    ToolbarWrapPanel.Children[i].Visibility = toolbarButtons[i] == '1' ? Visibility.Visible : Visibility.Collapsed;
                 }
             }
         }
@@ -151,18 +151,18 @@ namespace wellevia.Views
                 if (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
                 {
                     string
-                        inv = string.Join("", shortcut.Name.Split(Path.GetInvalidFileNameChars()));
+                        fileName = string.Join("", shortcut.Name.Split(Path.GetInvalidFileNameChars()));
                     string
-                        path2save = Path.Combine(Path.GetTempPath(), $"{inv}.url");
-                    using (StreamWriter w = new StreamWriter(path2save, false, new UTF8Encoding(false)))
+                        urlFile = Path.Combine(Path.GetTempPath(), $"{fileName}.url");
+                    using (StreamWriter w = new StreamWriter(urlFile, false, new UTF8Encoding(false)))
                     {
                         w.WriteLine("[InternetShortcut]");
                         w.WriteLine("URL=" + url);
                     }
-                    data.SetData(DataFormats.FileDrop, new[] { path2save });
+                    data.SetData(DataFormats.FileDrop, new[] { urlFile });
                     MemoryStream
-                        urlms = new MemoryStream(Encoding.Unicode.GetBytes(url + "\n" + shortcut.Name + '\0'));
-                    data.SetData("text/x-moz-url", urlms);
+                        urlStream = new MemoryStream(Encoding.Unicode.GetBytes(url + "\n" + shortcut.Name + '\0'));
+                    data.SetData("text/x-moz-url", urlStream);
                 }
             }
 
@@ -179,12 +179,12 @@ namespace wellevia.Views
                 return;
             }
 
-            TreeViewItem o = e.OriginalSource as TreeViewItem;
+            TreeViewItem treeViewItem = e.OriginalSource as TreeViewItem;
 
             if (e.Key == Key.Return)
             {
                 _vm.EventAggregator.Publish<ExecuteShortcutEvent>(new ExecuteShortcutEvent(_vm.SelectedShortcut));
-                o?.BringIntoView();
+                treeViewItem?.BringIntoView();
                 e.Handled = true;
             }
 
@@ -194,22 +194,22 @@ namespace wellevia.Views
                 {
                     case Key.Up:
                         _vm.EventAggregator.Publish<ShortcutMoveToEvent>(new ShortcutMoveToEvent(_vm.SelectedShortcut, Direction.Up));
-                        o?.BringIntoView();
+                        treeViewItem?.BringIntoView();
                         e.Handled = true;
                         break;
                     case Key.Down:
                         _vm.EventAggregator.Publish<ShortcutMoveToEvent>(new ShortcutMoveToEvent(_vm.SelectedShortcut, Direction.Down));
-                        o?.BringIntoView();
+                        treeViewItem?.BringIntoView();
                         e.Handled = true;
                         break;
                     case Key.Left:
                         _vm.EventAggregator.Publish<ShortcutMoveToEvent>(new ShortcutMoveToEvent(_vm.SelectedShortcut, Direction.Left));
-                        o?.BringIntoView();
+                        treeViewItem?.BringIntoView();
                         e.Handled = true;
                         break;
                     case Key.Right:
                         _vm.EventAggregator.Publish<ShortcutMoveToEvent>(new ShortcutMoveToEvent(_vm.SelectedShortcut, Direction.Right));
-                        o?.BringIntoView();
+                        treeViewItem?.BringIntoView();
                         e.Handled = true;
                         break;
                     default:
@@ -259,24 +259,24 @@ namespace wellevia.Views
 
             if (tvItem != null)
             {
-                Shortcut s = tvItem.DataContext as Shortcut;
+                Shortcut shortcut = tvItem.DataContext as Shortcut;
 
-                if (s != null)
+                if (shortcut != null)
                 {
                     if (upperHalf)
                     {
-                        if (s.Parent == null)
+                        if (shortcut.Parent == null)
                         {
-                            _vm.EventAggregator.Publish<DropEvent>(new DropEvent(e.Data, null, TreeView.Items.IndexOf(s)));
+                            _vm.EventAggregator.Publish<DropEvent>(new DropEvent(e.Data, null, TreeView.Items.IndexOf(shortcut)));
                         }
                         else
                         {
-                            _vm.EventAggregator.Publish<DropEvent>(new DropEvent(e.Data, s.Parent, s.Parent.Shortcuts.IndexOf(s)));
+                            _vm.EventAggregator.Publish<DropEvent>(new DropEvent(e.Data, shortcut.Parent, shortcut.Parent.Shortcuts.IndexOf(shortcut)));
                         }
                     }
                     else
                     {
-                        _vm.EventAggregator.Publish<DropEvent>(new DropEvent(e.Data, s, -1));
+                        _vm.EventAggregator.Publish<DropEvent>(new DropEvent(e.Data, shortcut, -1));
                     }
                 }
             }
@@ -293,12 +293,12 @@ namespace wellevia.Views
 
             if (tvItem != null)
             {
-                Shortcut s = tvItem.DataContext as Shortcut;
+                Shortcut shortcut = tvItem.DataContext as Shortcut;
 
-                if (s != null)
+                if (shortcut != null)
                 {
-                    s.IsSelected         = true;
-                    _vm.SelectedShortcut = s;
+                    shortcut.IsSelected  = true;
+                    _vm.SelectedShortcut = shortcut;
                 }
             }
 
@@ -356,15 +356,14 @@ namespace wellevia.Views
 
     private void ToolbarMenuItem_Click(object sender, RoutedEventArgs e)
         {
-            MenuItem miOrigin = sender as MenuItem;
-            if (miOrigin != null)
+            MenuItem menuItem = sender as MenuItem;
+            if (menuItem != null)
             {
-                ContextMenu menu = miOrigin.Parent as ContextMenu;
+                ContextMenu menu = menuItem.Parent as ContextMenu;
                 if (menu != null)
                 {
-                    var index = menu.Items.IndexOf(miOrigin);
-                    bool merker = miOrigin.IsChecked;
-                    ToolbarWrapPanel.Children[index].Visibility = merker ? Visibility.Visible : Visibility.Collapsed;
+                    var index = menu.Items.IndexOf(menuItem);
+                    ToolbarWrapPanel.Children[index].Visibility = menuItem.IsChecked ? Visibility.Visible : Visibility.Collapsed;
                 }
             }
         }
