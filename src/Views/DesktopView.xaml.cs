@@ -75,26 +75,26 @@ public partial class DesktopView : Window
   private void TreeViewItem_Drop(object sender, DragEventArgs e)
   {
     bool isAboveItem = e.GetPosition((IInputElement)sender).Y < 10;
-    _dataService.Data!.Settings.Opacity = _previousOpacityValue;
+    _dataService.Data!.Settings.Opacity = PreviousOpacityValue;
     DropPopupTimer.Start();
-    if (sender as TreeViewItem is TreeViewItem treeViewItem)
+    if (sender is TreeViewItem treeViewItem)
     {
-      if (treeViewItem.DataContext as Shortcut is Shortcut shortcutViewModel)
+      if (treeViewItem.DataContext is Shortcut shortcut)
       {
         if (isAboveItem)
         {
-          if (shortcutViewModel.Parent == null)
+          if (shortcut.Parent == null)
           {
-            _eventAggregator.Publish(new DropEvent(e.Data, null, TreeView.Items.IndexOf(shortcutViewModel)));
+            _eventAggregator.Publish(new DropEvent(e.Data, null, TreeView.Items.IndexOf(shortcut)));
           }
           else
           {
-            _eventAggregator.Publish(new DropEvent(e.Data, shortcutViewModel.Parent, shortcutViewModel.Parent.Shortcuts.IndexOf(shortcutViewModel)));
+            _eventAggregator.Publish(new DropEvent(e.Data, shortcut.Parent, shortcut.Parent.Shortcuts.IndexOf(shortcut)));
           }
         }
         else
         {
-          _eventAggregator.Publish(new DropEvent(e.Data, shortcutViewModel, -1));
+          _eventAggregator.Publish(new DropEvent(e.Data, shortcut, -1));
         }
       }
     }
@@ -256,7 +256,7 @@ public partial class DesktopView : Window
         this.MainGrid.ToolTip = tip;
         tip.Opened += async (object obj, RoutedEventArgs args) =>
         {
-          if (obj as ToolTip is ToolTip toolTip)
+          if (obj is ToolTip toolTip)
           {
             await Task.Delay(2000);
             toolTip.IsOpen = false;
@@ -275,10 +275,9 @@ public partial class DesktopView : Window
   /// <param name="e"></param>
   private void MenuItem_GotFocus(object sender, RoutedEventArgs e)
   {
-    if (sender as MenuItem is MenuItem menuItem)
+    if (sender is MenuItem menuItem)
     {
-      object? o = menuItem.DataContext;
-      if (o is Shortcut shortcut)
+      if (menuItem.DataContext is Shortcut shortcut)
       {
         Task.Run(() => LoadDynamicContent(shortcut))
             .ContinueWith((t) =>
@@ -303,9 +302,9 @@ public partial class DesktopView : Window
   /// <param name="e"></param>
   private void MenuItemIcon_Click(object sender, RoutedEventArgs e)
   {
-    if (sender as Button is Button button)
+    if (sender is Button button)
     {
-      if (button.DataContext as Shortcut is Shortcut shortcut)
+      if (button.DataContext is Shortcut shortcut)
       {
         _eventAggregator.Publish(new ExecuteShortcutEvent(shortcut));
       }
@@ -326,12 +325,12 @@ public partial class DesktopView : Window
         {
           List<string> folders = [.. Directory.EnumerateDirectories(shortcut.Path)];
           int numberOfFoldersToDisplay = folders.Count <= _dataService.Data!.Settings.MaxFolders ? folders.Count : _dataService.Data!.Settings.MaxFolders;
-          for (int iL1 = 0; iL1 < numberOfFoldersToDisplay; iL1++)
+          for (int i = 0; i < numberOfFoldersToDisplay; i++)
           {
-            bool isHidden = ((new DirectoryInfo(folders[iL1])).Attributes).HasFlag(FileAttributes.Hidden);
+            bool isHidden = ((new DirectoryInfo(folders[i])).Attributes).HasFlag(FileAttributes.Hidden);
             if (!isHidden || _dataService.Data.Settings.HiddenFolders)
             {
-              Shortcut item = new Shortcut { Path = folders[iL1], Name = Path.GetFileName(folders[iL1]), Dynamic = true, IsTemporary = true, IsDimmed = isHidden };
+              Shortcut item = new Shortcut { Path = folders[i], Name = Path.GetFileName(folders[i]), Dynamic = true, IsTemporary = true, IsDimmed = isHidden };
               returnList.Add(item);
               _eventAggregator.Publish(new LoadImageEvent(item, false));
             }
@@ -341,13 +340,13 @@ public partial class DesktopView : Window
         {
           List<string> files = [.. Directory.EnumerateFiles(shortcut.Path)];
           int numberOfFilesToDisplay = files.Count <= _dataService.Data!.Settings.MaxFiles ? files.Count : _dataService.Data!.Settings.MaxFiles;
-          for (int iL1 = 0; iL1 < numberOfFilesToDisplay; iL1++)
+          for (int i = 0; i < numberOfFilesToDisplay; i++)
           {
-            bool isHidden = ((new FileInfo(files[iL1])).Attributes).HasFlag(FileAttributes.Hidden);
+            bool isHidden = ((new FileInfo(files[i])).Attributes).HasFlag(FileAttributes.Hidden);
             if (!isHidden || _dataService.Data.Settings.HiddenFiles)
             {
-              string fileName = _dataService.Data!.Settings.DisplayExtensions ? Path.GetFileName(files[iL1]) : Path.GetFileNameWithoutExtension(files[iL1]);
-              Shortcut item = new Shortcut { Path = files[iL1], Name = fileName, Dynamic = true, IsTemporary = true, IsDimmed = isHidden };
+              string fileName = _dataService.Data!.Settings.DisplayExtensions ? Path.GetFileName(files[i]) : Path.GetFileNameWithoutExtension(files[i]);
+              Shortcut item = new Shortcut { Path = files[i], Name = fileName, Dynamic = true, IsTemporary = true, IsDimmed = isHidden };
               returnList.Add(item);
               _eventAggregator.Publish(new LoadImageEvent(item, false));
             }
@@ -357,7 +356,7 @@ public partial class DesktopView : Window
       }
       catch
       {
-        shortcut.AccessDenied = true; ;
+        shortcut.AccessDenied = true;
       }
     }
     return null;
@@ -388,7 +387,7 @@ public partial class DesktopView : Window
 
   private void Window_DragEnter(object sender, DragEventArgs e)
   {
-    _previousOpacityValue = _dataService.Data!.Settings.Opacity;
+    PreviousOpacityValue = _dataService.Data!.Settings.Opacity;
     _dataService.Data!.Settings.Opacity = 1;
     TreeView.ItemsSource = _dataService.Data!.Shortcuts;
     DropPopup.IsOpen = true;
@@ -396,13 +395,13 @@ public partial class DesktopView : Window
 
   private void Window_DragLeave(object sender, DragEventArgs e)
   {
-    _dataService.Data!.Settings.Opacity = _previousOpacityValue;
+    _dataService.Data!.Settings.Opacity = PreviousOpacityValue;
     DropPopupTimer.Start();
   }
 
   private void Window_Drop(object sender, DragEventArgs e)
   {
-    _dataService.Data!.Settings.Opacity = _previousOpacityValue;
+    _dataService.Data!.Settings.Opacity = PreviousOpacityValue;
     DropPopupTimer.Start();
     _eventAggregator.Publish(new DropEvent(e.Data, null, -1));
   }
@@ -436,7 +435,7 @@ public partial class DesktopView : Window
     }
   }
 
-  private double _previousOpacityValue
+  private double PreviousOpacityValue
   {
     get;
     set;
