@@ -24,7 +24,7 @@ public partial class FindView : UserControl
       case Key.Escape:
         if (SearchBox.IsFocused)
         {
-          if ((this.DataContext as FindViewModel) is FindViewModel findViewModel)
+          if (this.DataContext is FindViewModel findViewModel)
           {
             findViewModel.SelectedShortcut = null;
             findViewModel.SearchText = string.Empty;
@@ -55,7 +55,7 @@ public partial class FindView : UserControl
   {
     if (ResultsListBox.SelectedItem is Shortcut shortcut)
     {
-      if ((this.DataContext as FindViewModel) is FindViewModel findViewModel)
+      if (this.DataContext is FindViewModel findViewModel)
       {
         findViewModel.SelectedShortcut = shortcut;
         findViewModel.ExecuteActionCommand("Execute");
