@@ -46,9 +46,9 @@ namespace wellevia.Views
             Deactivated -= new EventHandler(OnDeactivated);
 
             e.Cancel = true;
-            var dbl_ani1 = new System.Windows.Media.Animation.DoubleAnimation(1, 0, TimeSpan.FromSeconds(0.2));
-            var dbl_ani2 = new System.Windows.Media.Animation.DoubleAnimation(1, 0, TimeSpan.FromSeconds(0.2));
-            dbl_ani2.Completed += new EventHandler((s, _) =>
+            var listFadeOut = new System.Windows.Media.Animation.DoubleAnimation(1, 0, TimeSpan.FromSeconds(0.2));
+            var windowFadeOut = new System.Windows.Media.Animation.DoubleAnimation(1, 0, TimeSpan.FromSeconds(0.2));
+            windowFadeOut.Completed += new EventHandler((s, _) =>
             {
                 if (_scaleChanged | _positionChanged)
                 {
@@ -62,8 +62,8 @@ namespace wellevia.Views
                 }
                 Close();
             });
-            this.BeginAnimation(UIElement.OpacityProperty, dbl_ani2);
-            FindView.BorderListBox.BeginAnimation(UIElement.OpacityProperty, dbl_ani1);
+            this.BeginAnimation(UIElement.OpacityProperty, windowFadeOut);
+            FindView.BorderListBox.BeginAnimation(UIElement.OpacityProperty, listFadeOut);
         }
 
         void OnDeactivated(object sender, EventArgs e)
