@@ -142,7 +142,7 @@ namespace wellevia.Services
             LoadIcon(e.Shortcut, e.LoadSubLevels);
         }
 
-        private BitmapSource LoadIconFromAssembly(string path)
+        private BitmapSource LoadIconFromFile(string path)
         {
             if (!File.Exists(path))
             {
@@ -256,10 +256,10 @@ namespace wellevia.Services
 
                 if (loadSubLevels)
                 {
-                    foreach (var shorct in shortcut.Shortcuts)
+                    foreach (var child in shortcut.Shortcuts)
                     {
-                        shorct.Parent = shortcut;
-                        LoadIcon(shorct, true);
+                        child.Parent = shortcut;
+                        LoadIcon(child, true);
                     }
                 }
             }
@@ -295,7 +295,7 @@ namespace wellevia.Services
                 }
                 else if (File.Exists(path))
                 {
-                    shortcut.Image = LoadIconFromAssembly(path);
+                    shortcut.Image = LoadIconFromFile(path);
                 }
                 else
                 {
@@ -309,7 +309,7 @@ namespace wellevia.Services
 
                             if (File.Exists(filePath))
                             {
-                                shortcut.Image = LoadIconFromAssembly(filePath);
+                                shortcut.Image = LoadIconFromFile(filePath);
                                 return;
                             }
                         }
@@ -360,7 +360,7 @@ namespace wellevia.Services
 
                                 if (File.Exists(path))
                                 {
-                                    shortcut.Image = LoadIconFromAssembly(path);
+                                    shortcut.Image = LoadIconFromFile(path);
                                     return;
                                 }
 
