@@ -82,7 +82,7 @@ namespace wellevia.Services
 
                 _desktopView.Loaded += (s, ex) =>
                 {
-                    HideWindowFromAltTabEvent(_desktopView);
+                    HideWindowFromAltTab(_desktopView);
                 };
 
                 _desktopView.Show();
@@ -247,8 +247,8 @@ namespace wellevia.Services
         {
             try
             {
-                Application.Current.Resources["FocusBrush"] = (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFromInvariantString(hexColor);
-                Application.Current.Resources["FocusColor"] = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hexColor);
+                Application.Current.Resources["FocusBrush"] = new System.Windows.Media.BrushConverter().ConvertFromInvariantString(hexColor);
+                Application.Current.Resources["FocusColor"] = System.Windows.Media.ColorConverter.ConvertFromString(hexColor);
             }
             catch (Exception ex)
             {
@@ -304,7 +304,7 @@ namespace wellevia.Services
 
         }
 
-        private static void HideWindowFromAltTabEvent(Window window)
+        private static void HideWindowFromAltTab(Window window)
         {
             if (window == null)
             {
