@@ -202,19 +202,19 @@ namespace wellevia.Services
                     {
                         case ".exe":    // the main executable file
                             // add to them new file
-                            string strNew = Path.Combine(_utilsService.CurrentFolder, "brunnew.bak");
-                            File.WriteAllBytes(strNew, bytes);
+                            string newFile = Path.Combine(_utilsService.CurrentFolder, "brunnew.bak");
+                            File.WriteAllBytes(newFile, bytes);
                             // replace the program only with a file signed by the publisher of the running one
-                            if (!IsSignedBySamePublisher(strNew, _utilsService.CurrentFile))
+                            if (!IsSignedBySamePublisher(newFile, _utilsService.CurrentFile))
                             {
-                                File.Delete(strNew);
+                                File.Delete(newFile);
                                 _log.Warn("The downloaded executable is not signed by the publisher of the running one: " + item.Source);
                                 break;
                             }
                             // rename the currently running file
                             File.Move(_utilsService.CurrentFile, Path.Combine(_utilsService.CurrentFolder, "brun.bak"));
                             // rename the new file to the executable filename
-                            File.Move(strNew, _utilsService.CurrentFile);
+                            File.Move(newFile, _utilsService.CurrentFile);
                             restartRequired = true;
                             break;
                         case ".ini":    // a language translation file - save it in the "lang" subfolder
@@ -242,8 +242,7 @@ namespace wellevia.Services
             {
                 if (httpClientResponse.IsSuccessStatusCode)
                 {
-                    var httpResponse = httpClientResponse.Content.ReadAsStringAsync();
-                    return httpResponse.Result;
+                    return httpClientResponse.Content.ReadAsStringAsync().Result;
                 }
             }
             return null;
