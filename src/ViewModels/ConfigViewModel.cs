@@ -346,9 +346,7 @@ namespace wellevia.ViewModels
 
             Task.Delay(300).ContinueWith(x =>
             {
-                var result = (object)null;
                 Modal = null;
-                return result;
             });
         }
 
