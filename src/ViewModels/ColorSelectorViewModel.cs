@@ -91,10 +91,10 @@ namespace wellevia.ViewModels
             {
                 try
                 {
-                    SolidColorBrush o = (SolidColorBrush) new BrushConverter().ConvertFromInvariantString(value);
-                    if (o != null)
+                    SolidColorBrush brush = (SolidColorBrush) new BrushConverter().ConvertFromInvariantString(value);
+                    if (brush != null)
                     {
-                        CurrentColor = o;
+                        CurrentColor = brush;
                     }
                 }
                 catch
