@@ -46,8 +46,8 @@ namespace wellevia.ViewModels
         {
             get
             {
-                var li = _rsaService.LicenseData;
-                return (li == null ? null : li.EndDate.ToString("yyyy-MM-dd"));
+                var licenseData = _rsaService.LicenseData;
+                return (licenseData == null ? null : licenseData.EndDate.ToString("yyyy-MM-dd"));
             }
         }
 
