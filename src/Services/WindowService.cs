@@ -80,7 +80,7 @@ namespace wellevia.Services
                     FlushMemory();
                 };
 
-                _desktopView.Loaded += (s, ex) =>
+                _desktopView.Loaded += (s, ev) =>
                 {
                     HideWindowFromAltTab(_desktopView);
                 };
